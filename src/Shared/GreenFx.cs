@@ -46,6 +46,22 @@ namespace BouncingHuntress.Shared
             catch { return null; }
         }
 
+        // One field of a state's EntityStateConfiguration asset, read without constructing the
+        // state. Null when the asset, the field or a value of type T is missing, so callers can
+        // fall back with ?? and keep the vanilla visual.
+        internal static T FromStateConfig<T>(string key, string fieldName) where T : Object
+        {
+            EntityStateConfiguration config;
+            try { config = Addressables.LoadAssetAsync<EntityStateConfiguration>(key).WaitForCompletion(); }
+            catch { return null; }
+            if (!config || config.serializedFields == null) return null;
+            foreach (var field in config.serializedFields)
+            {
+                if (field.fieldName == fieldName) return field.value as T;
+            }
+            return null;
+        }
+
         // --- Recolored prefab clones (cached per vanilla prefab) ---
 
         internal static GameObject CloneEffect(GameObject vanilla)
