@@ -163,7 +163,7 @@ static class Program
     {
         switch (scene)
         {
-            case "strafe": return new List<Vector3> { new Vector3(0, 100, 10), new Vector3(4, 100, 14), new Vector3(-4, 100, 16) };
+            case "strafe": return new List<Vector3> { new Vector3(0, 100, 10), new Vector3(4, 100, 14), new Vector3(-4, 120, 16) };
             case "glaive": return new List<Vector3> { new Vector3(0, 60, 10), new Vector3(5, 60, 12), new Vector3(-5, 60, 14), new Vector3(0, 150, 18), new Vector3(40, 60, 60) };
             case "burst": return new List<Vector3> { new Vector3(0, 30, 10), new Vector3(3, 100, 9), new Vector3(0, 100, 20) };
             default: return Enumerable.Range(0, 10).Select(i => new Vector3(i % 2 * 4, 50, 10 + i * 3)).ToList();
