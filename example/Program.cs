@@ -111,15 +111,12 @@ static class Program
         if (scene == "ballista") Volley(huntress, enemies);
         StepUntilQuiet(huntress);
 
-        if (scene == "burst")
+        if (scene == "burst") Console.WriteLine("Huntress ends at " + huntress.corePosition);
+        foreach (var overlay in huntress.GetComponent<CharacterModel>().temporaryOverlays)
         {
-            Console.WriteLine("Huntress ends at " + huntress.corePosition);
-            foreach (var overlay in huntress.GetComponent<CharacterModel>().temporaryOverlays)
-            {
-                float hue, saturation, value;
-                Color.RGBToHSV(overlay.originalMaterial.GetColor("_TintColor"), out hue, out saturation, out value);
-                Console.WriteLine("Overlay " + overlay.originalMaterial.name + " (hue " + (hue * 360f).ToString("0") + "°)");
-            }
+            float hue, saturation, value;
+            Color.RGBToHSV(overlay.originalMaterial.GetColor("_TintColor"), out hue, out saturation, out value);
+            Console.WriteLine("Overlay on Huntress: " + overlay.originalMaterial.name + " (hue " + (hue * 360f).ToString("0") + "°)");
         }
         Console.WriteLine("Stock at the end: " + skill.stock + "/" + skill.maxStock);
         Console.WriteLine("Alive: " + string.Join(", ", enemies.Where(e => e.healthComponent.alive).Select(e => e.name)));

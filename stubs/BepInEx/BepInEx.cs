@@ -17,8 +17,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -64,12 +63,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
         public void LogInfo(object data) { Write("Info   ", data); }
         public void LogWarning(object data) { Write("Warning", data); }
         public void LogError(object data) { Write("Error  ", data); }
-        void Write(string level, object data) { Console.WriteLine("[" + level + ": " + SourceName + "] " + data); }
+        void Write(string level, object data) { Console.WriteLine("[" + level + ": " + sourceName + "] " + data); }
     }
 }
 

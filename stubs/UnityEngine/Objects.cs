@@ -109,7 +109,6 @@ namespace UnityEngine
         {
             get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
-        public GameObject gameObject { get { return this; } }
         public Scene scene { get { return new Scene(!transform.root.gameObject.asset); } }
 
         public void SetActive(bool value) { activeSelf = value; }
@@ -261,7 +260,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get; private set; }
         public Transform root { get { return parent == null ? this : parent.root; } }
-        public int childCount { get { return children.Count; } }
 
         public void SetParent(Transform newParent)
         {
