@@ -1,8 +1,8 @@
 using System.Linq;
 using BouncingHuntress.PhaseBurst;
+using BouncingHuntress.Shared;
 using EntityStates.Huntress;
 using RoR2;
-using RoR2.Skills;
 using UnityEngine;
 using Xunit;
 
@@ -39,10 +39,8 @@ namespace BouncingHuntress.Tests
             Assert.Equal(new[] { "BouncingHuntress_Green_CaptainTazerNova", "BouncingHuntress_Green_HuntressBlinkEffect" },
                 Game.Effects().Distinct().OrderBy(n => n));
             var overlay = huntress.GetComponent<CharacterModel>().temporaryOverlays.Single();
-            Assert.Equal(GreenFxHue, Game.Hue(overlay.originalMaterial.GetColor("_TintColor")), 2);
+            Assert.Equal(GreenFx.GreenHue, Game.Hue(overlay.originalMaterial.GetColor("_TintColor")), 2);
         }
-
-        const float GreenFxHue = BouncingHuntress.Shared.GreenFx.GreenHue;
 
         [Fact]
         public void ChargeComesBackOnlyForAKillBelowTheMaximumWhilePhaseBurstIsTheUtility()
