@@ -268,7 +268,7 @@ namespace BouncingHuntress.Glaive
                     // The orb's current target is put back in the list so the new round doesn't
                     // start by hitting it again straight away.
                     __instance.bouncedObjects.Clear();
-                    HurtBox current = ((Orb)__instance).target;
+                    HurtBox current = __instance.target;
                     if (current && current.healthComponent) __instance.bouncedObjects.Add(current.healthComponent);
 
                     __result = PickLivingTarget(__instance, position);
