@@ -205,8 +205,8 @@ namespace BouncingHuntress.ChainBallista
             catch (Exception e) { Log.LogWarning($"Blast visual '{key}' failed to load: {e.Message}"); }
             if (!source) return;
 
-            GameObject original = GreenFx.CloneEffect(source);
-            EffectComponent effectComponent = original ? original.GetComponent<EffectComponent>() : null;
+            GameObject clone = GreenFx.CloneEffect(source);
+            EffectComponent effectComponent = clone ? clone.GetComponent<EffectComponent>() : null;
             // Without an EffectComponent the prefab can't be scaled through EffectData, so the
             // visual is dropped instead of drawn at a fixed size.
             if (!effectComponent) return;
@@ -214,7 +214,7 @@ namespace BouncingHuntress.ChainBallista
             // Lets EffectData.scale size the effect, which Detonate sets to the damage radius
             // times SizeMultiplier.
             effectComponent.applyScale = true;
-            FinaleEffectPrefab = original;
+            FinaleEffectPrefab = clone;
         }
 
         /// <summary>
