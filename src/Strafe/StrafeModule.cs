@@ -22,7 +22,7 @@ namespace BouncingHuntress.Strafe
     {
         // Fallback tracking range when the huntress body has no HuntressTracker.
         // Used as the bounce radius.
-        private const float DefaultHuntressRange = 60f;
+        internal const float DefaultHuntressRange = 60f;
 
         /// <summary>
         /// Only the public instance fields declared on FireSeekingArrow itself, which are the tuned
@@ -65,7 +65,7 @@ namespace BouncingHuntress.Strafe
         private static readonly BullseyeSearch search = new BullseyeSearch();
         private const float MinBounceTime = 0.1f;
 
-        public float bounceRange = 60f;
+        public float bounceRange = FireEndlessArrow.DefaultHuntressRange;
         public HashSet<HealthComponent> hitThisRound;
         public int bounceCount;
         public float originalDamage;
